@@ -1,0 +1,255 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+using System.Globalization;
+using System.Resources;
+using System.Xml.Linq;
+using Trimble.FlashUtility.Interop;
+using CalleRex;
+
+internal static class StatusXmlBuilder
+{
+    #region Method (Using Mainly for XML.)
+    internal static XElement BuildDeviceErrorXml(DeviceRecord record, Definitions.ErrorCode err, string strMsg)
+    {
+        XElement response = new XElement(StringLookup.GetString(33712));
+        response.Add(new XElement(StringLookup.GetString(33347), strMsg));
+        XElement device = new XElement(StringLookup.GetString(33361));
+        response.Add(new XElement(StringLookup.GetString(33390), string.Format(StringLookup.GetString(33400), (int)err)));
+        response.Add(new XElement(StringLookup.GetString(33404), Definitions.ErrorString[(int)err]));
+
+        try
+        {
+            if (err == Definitions.ErrorCode.MSG_SUCCESS && record.Session != null)
+            {
+                device.Add(new XElement(StringLookup.GetString(33288), record.Session.NodeName));
+                device.Add(new XElement(StringLookup.GetString(33305), record.Session.NodeId));
+                device.Add(new XElement(StringLookup.GetString(33326), record.Path));
+                device.Add(new XElement(StringLookup.GetString(33336), record.Label));
+
+                string strNodeId = record.Session.NodeId.ToString();
+                string strPrefix = strNodeId.Substring(0, 3);
+                strNodeId = strNodeId.Substring(3);
+                device.Add(new XElement(StringLookup.GetString(33332), strPrefix));
+                device.Add(new XElement(StringLookup.GetString(33472), strNodeId));
+
+                string strStarted = record.StartedAt.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.StartedAt) : "";
+                device.Add(new XElement(StringLookup.GetString(33516), strStarted));
+                string strFinished = record.FinishedAt.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.FinishedAt) : "";
+                device.Add(new XElement(StringLookup.GetString(33532), strFinished));
+
+                device.Add(new XElement(StringLookup.GetString(33419), record.Options.Primary));
+                device.Add(new XElement(StringLookup.GetString(33414), record.Options.Secondary));
+
+                float fProgress = record.Progress;
+                float fSpeed = record.Speed;
+                device.Add(new XElement(StringLookup.GetString(33424), fProgress > 0f ? fProgress.ToString() : StringLookup.GetString(33440)));
+                device.Add(new XElement(StringLookup.GetString(33444), fSpeed > 0f ? fSpeed.ToString() : StringLookup.GetString(33440)));
+                device.Add(new XElement(StringLookup.GetString(33460), record.ConfigState));
+
+                string strData = string.Format(StringLookup.GetString(33092), (char)record.Data[0], record.Data[1], record.Data[2], record.Data[3]);
+                strData = strData.Replace(StringLookup.GetString(33109), string.Empty);
+                device.Add(new XElement(StringLookup.GetString(33111), strData));
+
+                response.Add(device);
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e.ToString());
+        }
+        return response;
+    }
+
+    internal static XElement BuildStatusXml(Definitions.StatusCode status, string strMsg = "")
+    {
+        //For CreateXml
+        XElement statusResp = new XElement("status");
+        string strResp = string.Format("string:{0}, {1}", Definitions.StatusString[(int)status], strMsg);
+        statusResp.Add(
+                new XElement("code", string.Format("{0:X}", (int)status)),
+                new XElement("message", strResp));
+        return statusResp;
+    }
+
+    internal static XElement BuildProgressXml(Definitions.StatusCode status, FlashProgressItem fProgress, string strMsg = "")
+    {
+        //For CreateXml
+        XElement statusResp = new XElement("status");
+        string strResp = string.Format("string:{0}, {1}", Definitions.StatusString[(int)status], strMsg);
+        statusResp.Add(
+                new XElement("code", string.Format("{0:X}", (int)status)),
+                new XElement("message", strResp),
+                new XElement("sndFileIndex", fProgress.sFI),
+                new XElement("stage", fProgress.stage),
+                new XElement("curEraseTaskIndex", fProgress.nTaskIndex),
+                new XElement("totalTask", fProgress.nTaskCount));
+        return statusResp;
+    }
+
+    internal static XElement BuildErrorFlagXml(Definitions.ErrorCode err, string strMsg, bool IsTures)
+    {
+        XElement response = new XElement("response");
+        response.Add(new XElement("command_id", strMsg));
+
+        try
+        {
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+
+            if (err == Definitions.ErrorCode.MSG_SUCCESS)
+            {
+                response.Add(new XElement("device_status", string.Format("{0:X}", IsTures ? "success":"fail")));
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e.ToString());
+
+            string strError = string.Format("Error: {0}", e.Message);
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", strError));
+        }
+        return response;
+    }
+
+    internal static XElement BuildErrorMessageXml(Definitions.ErrorCode err, string strMsg, string strMessage = "")
+    {
+        //For CreateXml
+        XElement response = new XElement("response");
+        response.Add(new XElement("command_id", strMsg));
+        response.Add(new XElement("message", strMessage));
+
+        try
+        {
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+        }
+        catch (Exception e)
+        {
+            string strError = e.ToString();               
+            Console.WriteLine(strError);
+
+            strError = string.Format("Error: {0}", e.Message);
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", strError));
+        }
+        return response;
+    }
+
+    internal static XElement BuildErrorDetailXml(Definitions.ErrorCode err, string strMsg, int ChunkSize, string strMessage = "")
+    {
+        //For CreateXml
+        XElement response = new XElement("response");
+        response.Add(new XElement("command_id", strMsg));
+        response.Add(new XElement("message", strMessage));            
+
+        try
+        {
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+            response.Add(new XElement("chunk_size", ChunkSize));
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e.ToString());
+
+            string strError = string.Format("Error: {0}", e.Message);
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", strError));
+        }
+        return response;
+    }
+
+    internal static XElement BuildErrorStateXml(Definitions.ErrorCode err, string strMessage_err, bool IsTures)
+    {
+        XElement response = new XElement("response");
+        response.Add(new XElement("command_id", (strMessage_err)));
+
+        try
+        {
+            response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
+            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+
+            if (err == Definitions.ErrorCode.MSG_SUCCESS)
+            {
+                response.Add(new XElement("operation", string.Format("{0:X}", IsTures ? "Success" : "Fail")));
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e.ToString());
+        }
+        return response;
+    }
+    #endregion
+}
+
+namespace CalleRex
+{
+    namespace Properties
+    {
+        [DebuggerNonUserCode]
+        [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
+        internal class Resources
+        {
+            private static ResourceManager resourceMan;
+
+            private static CultureInfo resourceCulture;
+
+            internal Resources()
+            {
+            }
+
+            [EditorBrowsable(EditorBrowsableState.Advanced)]
+            internal static ResourceManager Manager
+            {
+                get
+                {
+                    if (resourceMan == null)
+                    {
+                        resourceMan = new ResourceManager("CalleRex.Properties.Resources", typeof(Resources).Assembly);
+                    }
+                    return resourceMan;
+                }
+            }
+
+            [EditorBrowsable(EditorBrowsableState.Advanced)]
+            internal static CultureInfo Culture
+            {
+                get
+                {
+                    return resourceCulture;
+                }
+                set
+                {
+                    resourceCulture = value;
+                }
+            }
+
+            internal static string DefaultText
+            {
+                get
+                {
+                    return Manager.GetString("BDSelector_ApplyApplicationCB_SaveAsDefault_Prompt", resourceCulture);
+                }
+            }
+        }
+
+        [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "12.0.0.0")]
+        internal sealed class Settings : ApplicationSettingsBase
+        {
+            private static Settings defaultInstance = (Settings)SettingsBase.Synchronized(new Settings());
+
+            public static Settings Instance
+            {
+                get
+                {
+                    return defaultInstance;
+                }
+            }
+        }
+    }
+}
