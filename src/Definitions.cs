@@ -18,11 +18,11 @@ internal static class StatusXmlBuilder
         response.Add(new XElement(StringLookup.GetString(33347), strMsg));
         XElement device = new XElement(StringLookup.GetString(33361));
         response.Add(new XElement(StringLookup.GetString(33390), string.Format(StringLookup.GetString(33400), (int)err)));
-        response.Add(new XElement(StringLookup.GetString(33404), Definitions.ErrorString[(int)err]));
+        response.Add(new XElement(StringLookup.GetString(33404), Definitions.ErrorString[err]));
 
         try
         {
-            if (err == Definitions.ErrorCode.MSG_SUCCESS && record.Session != null)
+            if (err == Definitions.ErrorCode.Success && record.Session != null)
             {
                 device.Add(new XElement(StringLookup.GetString(33288), record.Session.NodeName));
                 device.Add(new XElement(StringLookup.GetString(33305), record.Session.NodeId));
@@ -40,8 +40,8 @@ internal static class StatusXmlBuilder
                 string strFinished = record.FinishedAt.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.FinishedAt) : "";
                 device.Add(new XElement(StringLookup.GetString(33532), strFinished));
 
-                device.Add(new XElement(StringLookup.GetString(33419), record.Options.Primary));
-                device.Add(new XElement(StringLookup.GetString(33414), record.Options.Secondary));
+                device.Add(new XElement(StringLookup.GetString(33419), record.Options.Count));
+                device.Add(new XElement(StringLookup.GetString(33414), record.Options.Enabled));
 
                 float fProgress = record.Progress;
                 float fSpeed = record.Speed;
@@ -67,7 +67,7 @@ internal static class StatusXmlBuilder
     {
         //For CreateXml
         XElement statusResp = new XElement("status");
-        string strResp = string.Format("string:{0}, {1}", Definitions.StatusString[(int)status], strMsg);
+        string strResp = string.Format("string:{0}, {1}", Definitions.StatusString[status], strMsg);
         statusResp.Add(
                 new XElement("code", string.Format("{0:X}", (int)status)),
                 new XElement("message", strResp));
@@ -78,7 +78,7 @@ internal static class StatusXmlBuilder
     {
         //For CreateXml
         XElement statusResp = new XElement("status");
-        string strResp = string.Format("string:{0}, {1}", Definitions.StatusString[(int)status], strMsg);
+        string strResp = string.Format("string:{0}, {1}", Definitions.StatusString[status], strMsg);
         statusResp.Add(
                 new XElement("code", string.Format("{0:X}", (int)status)),
                 new XElement("message", strResp),
@@ -97,9 +97,9 @@ internal static class StatusXmlBuilder
         try
         {
             response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
-            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+            response.Add(new XElement("message", Definitions.ErrorString[err]));
 
-            if (err == Definitions.ErrorCode.MSG_SUCCESS)
+            if (err == Definitions.ErrorCode.Success)
             {
                 response.Add(new XElement("device_status", string.Format("{0:X}", IsTures ? "success":"fail")));
             }
@@ -125,7 +125,7 @@ internal static class StatusXmlBuilder
         try
         {
             response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
-            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+            response.Add(new XElement("message", Definitions.ErrorString[err]));
         }
         catch (Exception e)
         {
@@ -149,7 +149,7 @@ internal static class StatusXmlBuilder
         try
         {
             response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
-            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+            response.Add(new XElement("message", Definitions.ErrorString[err]));
             response.Add(new XElement("chunk_size", ChunkSize));
         }
         catch (Exception e)
@@ -171,9 +171,9 @@ internal static class StatusXmlBuilder
         try
         {
             response.Add(new XElement("code", string.Format("{0:X}", (int)err)));
-            response.Add(new XElement("message", Definitions.ErrorString[(int)err]));
+            response.Add(new XElement("message", Definitions.ErrorString[err]));
 
-            if (err == Definitions.ErrorCode.MSG_SUCCESS)
+            if (err == Definitions.ErrorCode.Success)
             {
                 response.Add(new XElement("operation", string.Format("{0:X}", IsTures ? "Success" : "Fail")));
             }

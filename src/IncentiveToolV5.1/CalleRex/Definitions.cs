@@ -22,7 +22,8 @@ public class Definitions
         Busy,                      // $11  The instrument FI object waiting to do something
         FicomNotInstalled,         // $12  FICOM not installed to check instrument configuration
         NotSupported,              // $13  These instrument don't have that possibility, e.g. Nova don't have laser enable or disable
-        Unknown                    // $14
+        Unknown,                   // $14
+        FileNotFound               // $15  Firmware file not found
     }
 
     public enum StatusCode
@@ -40,7 +41,8 @@ public class Definitions
         FirmwareCopying,       // $10
         FirmwareUpdating,      // $11
         FirmwareUpdateFailing, // $12 
-        SetModelConfigString   // $13
+        SetModelConfigString,  // $13
+        InstrumentReady        // $14
     }
 
 
@@ -62,7 +64,8 @@ public class Definitions
         { Definitions.ErrorCode.OptionsCheck,             "Check Options failed." },
         { Definitions.ErrorCode.FicomNotInstalled,        "FICOM not installed" },
         { Definitions.ErrorCode.NotSupported,             "These instrument don't have that possibility" },
-        { Definitions.ErrorCode.Unknown,                  "Unknown error." }
+        { Definitions.ErrorCode.Unknown,                  "Unknown error." },
+        { Definitions.ErrorCode.FileNotFound,             "Firmware file not found." }
     };
 
     // Definition of the strings related to the API
@@ -81,18 +84,19 @@ public class Definitions
         { Definitions.StatusCode.OptionsInstalling,    "Installing Option..." },
         { Definitions.StatusCode.OptionsChecking,      "Checking installed options..." },
         { Definitions.StatusCode.OperationStarted,     "Operation Started..." },
-        { Definitions.StatusCode.SetModelConfigString, "Setting Model configuration..." }
+        { Definitions.StatusCode.SetModelConfigString, "Setting Model configuration..." },
+        { Definitions.StatusCode.InstrumentReady,      "Instrument ready" }
     };
 
 
     internal enum InstrumentConfig { NotApplicable = 0, FOCUS50_Autolock = 1, FOCUS50_SRR = 2, FOCUS50_LRR = 3 };
 
-    internal enum MessageKind { Info = 0, Warning = 1 };
+    internal enum MessageKind { Autolock = 0, SRR = 1 };
 
     internal static readonly Dictionary<Definitions.MessageKind, string> KindMessages = new Dictionary<Definitions.MessageKind, string>()
     {
-        { Definitions.MessageKind.Info,     StringLookup.GetString(38173) },
-        { Definitions.MessageKind.Warning,  StringLookup.GetString(38201) },        
+        { Definitions.MessageKind.Autolock, StringLookup.GetString(38173) },
+        { Definitions.MessageKind.SRR,      StringLookup.GetString(38201) },        
     };
 }
 }

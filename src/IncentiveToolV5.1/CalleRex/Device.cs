@@ -14,6 +14,10 @@ using Trimble.FlashUtility.Interop;
 
 using TrimbleFICOMDriver;
 
+internal delegate void FlashProgressHandler(FlashAction action, FlashProgressItem item);
+
+internal enum UpdateState { Idle, Updating, Stopping }
+
 internal class NodeEntry
 {
     private string m_file;
@@ -518,6 +522,12 @@ internal class UpdateTracker
             }
             return StringLookup.GetString(38962);
         }
+    }
+
+    // 0 when every node that ended its update completed it
+    public int ResultCode
+    {
+        get { return TotalSteps - m_nCompleted; }
     }
 
     public int TotalSteps
