@@ -128,7 +128,6 @@ namespace TrimbleFICOMDriver
     {
         private SimulatedInstrument instrument;
         private Timer dataTimer;
-        private IMDataEventRate dataEventRate = IMDataEventRate.IMDER_ONCE;
 
         public event DataEventHandler OnData;
 
@@ -139,14 +138,8 @@ namespace TrimbleFICOMDriver
         /// </summary>
         public IMDataEventRate DataEventRate
         {
-            get
-            {
-                return dataEventRate;
-            }
-
             set
             {
-                dataEventRate = value;
                 StopData();
                 if (value != IMDataEventRate.IMDER_ONCE)
                 {

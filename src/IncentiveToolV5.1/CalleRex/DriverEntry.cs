@@ -9,7 +9,6 @@ internal abstract class FIDriverEntry
     {
         m_session = session;
         m_nNetworkCode = networkCode;
-        m_sNetwork = network;
         m_nSerial = serial;
     }
 
@@ -32,7 +31,6 @@ internal abstract class FIDriverEntry
 
     protected InstrumentSession m_session;
     protected int m_nNetworkCode = -1;
-    protected string m_sNetwork = string.Empty;
     protected int m_nSerial;
     protected bool m_bStopRequested;
 }
