@@ -23,6 +23,10 @@ namespace CalleRex.Tests
         public void OptionKeysCheckComparesTheThreeKeys()
         {
             Start();
+            System.Environment.SetEnvironmentVariable("FICOM_INSTRUMENT", "/nonexistent/instrument.xml");
+            Assert.False(orion.CheckInstrumentOptions("1111-2222-3333"));
+
+            Start();
 
             Assert.True(orion.CheckInstrumentOptions("1111-2222-3333"));
             Assert.Equal("Success", LastResult().Element("operation").Value);
@@ -71,6 +75,11 @@ namespace CalleRex.Tests
 
             Assert.True(orion.CheckInstrumentOptions("1111-2222-3333"));
             Assert.Equal("Success", LastResult().Element("operation").Value);
+
+            Start(changes: new[] { "<variable name=\"optionKey3\" type=\"string\">3333</variable>", "" });
+
+            orion.SetInstrumentOptions("4321-8765-2109", "Autolock", false);
+            Assert.EndsWith("OptionsInstallation", ResultCodes());
         }
     }
 }

@@ -319,6 +319,10 @@ internal class FlashUpdater : IFlashProgress
                     StopNodes(true);
                     return;
                 }
+                if (m_Satellite.Any(s => s.IsStarted))
+                {
+                    return; // the other nodes are still updating
+                }
                 StopNodes(false);
                 m_flashFinished.Set();
             }

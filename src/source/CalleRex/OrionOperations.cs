@@ -536,7 +536,7 @@ namespace CalleRex
         /// </returns>
         public bool CheckInstrumentOptions(string compositeKey)
         {
-            bool methodResult = true;
+            bool methodResult = false;
 
             if (TryConnect(GetMethodName()))
             {
@@ -545,6 +545,7 @@ namespace CalleRex
                     bool result = InstrumentOptionsCheckKeysMatch(compositeKey);
 
                     RaiseResult(StatusXmlBuilder.BuildErrorStateXml(Definitions.ErrorCode.Success, GetMethodName(), result).ToString());
+                    methodResult = true;
                 }
                 catch (Exception ex)
                 {
@@ -1311,7 +1312,7 @@ namespace CalleRex
                 SetInstrumentConfigurationInFlash(IMConfiguredState.IMCS_CONFIGURED);
             }
 
-            result = true;
+            result = ready;
 
             syncEvent.Set();
 
