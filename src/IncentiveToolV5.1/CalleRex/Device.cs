@@ -319,9 +319,12 @@ internal class FlashUpdater : IFlashProgress
                     StopNodes(true);
                     return;
                 }
-                if (m_Satellite.Any(s => s.IsStarted))
+                lock (this)
                 {
-                    return; // the other nodes are still updating
+                    if (m_Satellite.Any(s => s.IsStarted))
+                    {
+                        return; // the other nodes are still updating
+                    }
                 }
                 StopNodes(false);
                 m_flashFinished.Set();
