@@ -1,0 +1,22 @@
+using System.CodeDom.Compiler;
+using System.Configuration;
+
+namespace CalleRex
+{
+    namespace Properties
+    {
+        [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "12.0.0.0")]
+        internal sealed class Settings : ApplicationSettingsBase
+        {
+            private static Settings defaultInstance = (Settings)SettingsBase.Synchronized(new Settings());
+
+            public static Settings Instance
+            {
+                get
+                {
+                    return defaultInstance;
+                }
+            }
+        }
+    }
+}
