@@ -12,13 +12,13 @@ internal static class StateHelper
         { 75, 1 }
     };
 
-    public static int vk(int key)
+    public static int FirstState(int key)
     {
         return m_states[key];
     }
 
     // Inflates the deflated source into the destination
-    public static void vk(Stream source, Stream destination)
+    public static void Inflate(Stream source, Stream destination)
     {
         using (DeflateStream inflater = new DeflateStream(source, CompressionMode.Decompress, true))
         {

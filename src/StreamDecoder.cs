@@ -12,7 +12,7 @@ internal class StreamDecoder
         int index = 0;
         BinaryReader reader = new BinaryReader(source);
 
-        int state = StateHelper.vk(74);
+        int state = StateHelper.FirstState(74);
         bool reading = true;
         while (reading)
         {
@@ -58,7 +58,7 @@ internal class StreamDecoder
                     break;
                 case 8:
                     reader.ReadBoolean();
-                    state = StateHelper.vk(75);
+                    state = StateHelper.FirstState(75);
                     break;
                 case 9:
                     index = 0;
@@ -76,12 +76,12 @@ internal class StreamDecoder
                     }
                     break;
                 default:
-                    state = StateHelper.vk(74);
+                    state = StateHelper.FirstState(74);
                     break;
             }
         }
 
-        int step = StateHelper.vk(75);
+        int step = StateHelper.FirstState(75);
         bool done = false;
         while (!done)
         {
@@ -93,12 +93,12 @@ internal class StreamDecoder
                     break;
                 case 1:
                     new BinaryReader(new MemoryStream(data, false)).ReadString();
-                    step = StateHelper.vk(73);
+                    step = StateHelper.FirstState(73);
                     break;
                 case 2:
                     if (compressed)
                     {
-                        StateHelper.vk(reader.BaseStream, output);
+                        StateHelper.Inflate(reader.BaseStream, output);
                     }
                     else
                     {
@@ -107,11 +107,11 @@ internal class StreamDecoder
                     done = true;
                     break;
                 case 3:
-                    StateHelper.vk(reader.BaseStream, output);
+                    StateHelper.Inflate(reader.BaseStream, output);
                     done = true;
                     break;
                 default:
-                    step = StateHelper.vk(75);
+                    step = StateHelper.FirstState(75);
                     break;
             }
         }
