@@ -6,46 +6,46 @@ using System.IO;
 
 internal class NodeSettings
 {
-    private int count;
-    private bool enabled;
+    private int batteryLevel;
+    private bool batteryOk;
 
     public NodeSettings()
     {
-        Count = 0;
-        Enabled = false;
+        BatteryLevel = 0;
+        BatteryOk = false;
     }
 
-    public NodeSettings(int count, bool enabled)
+    public NodeSettings(int batteryLevel, bool batteryOk)
     {
-        Count = count;
-        Enabled = enabled;
+        BatteryLevel = batteryLevel;
+        BatteryOk = batteryOk;
     }
 
-    public int Count
+    public int BatteryLevel
     {
-        get { return count; }
-        set { count = value; }
+        get { return batteryLevel; }
+        set { batteryLevel = value; }
     }
 
-    public bool Enabled
+    public bool BatteryOk
     {
-        get { return enabled; }
-        set { enabled = value; }
+        get { return batteryOk; }
+        set { batteryOk = value; }
     }
 }
 
 internal struct DeviceRecord
 {
     private InstrumentSession session;
-    private DateTime startedAt;
-    private DateTime finishedAt;
-    private NodeSettings options;
-    private byte[] data;
-    private string path;
-    private float progress;
-    private float speed;
+    private DateTime nextServiceDate;
+    private DateTime warrantyDate;
+    private NodeSettings battery;
+    private byte[] model;
+    private string serialNumber;
+    private float hzAccuracy;
+    private float vAccuracy;
     private IMConfiguredState configState;
-    private string label;
+    private string legacyConfig;
 
     public InstrumentSession Session
     {
@@ -53,46 +53,46 @@ internal struct DeviceRecord
         set { session = value; }
     }
 
-    public DateTime StartedAt
+    public DateTime NextServiceDate
     {
-        get { return startedAt; }
-        set { startedAt = value; }
+        get { return nextServiceDate; }
+        set { nextServiceDate = value; }
     }
 
-    public DateTime FinishedAt
+    public DateTime WarrantyDate
     {
-        get { return finishedAt; }
-        set { finishedAt = value; }
+        get { return warrantyDate; }
+        set { warrantyDate = value; }
     }
 
-    public NodeSettings Options
+    public NodeSettings Battery
     {
-        get { return options; }
-        set { options = value; }
+        get { return battery; }
+        set { battery = value; }
     }
 
-    public byte[] Data
+    public byte[] Model
     {
-        get { return data; }
-        set { data = value; }
+        get { return model; }
+        set { model = value; }
     }
 
-    public string Path
+    public string SerialNumber
     {
-        get { return path; }
-        set { path = value; }
+        get { return serialNumber; }
+        set { serialNumber = value; }
     }
 
-    public float Progress
+    public float HzAccuracy
     {
-        get { return progress; }
-        set { progress = value; }
+        get { return hzAccuracy; }
+        set { hzAccuracy = value; }
     }
 
-    public float Speed
+    public float VAccuracy
     {
-        get { return speed; }
-        set { speed = value; }
+        get { return vAccuracy; }
+        set { vAccuracy = value; }
     }
 
     public IMConfiguredState ConfigState
@@ -101,10 +101,10 @@ internal struct DeviceRecord
         set { configState = value; }
     }
 
-    public string Label
+    public string LegacyConfig
     {
-        get { return label; }
-        set { label = value; }
+        get { return legacyConfig; }
+        set { legacyConfig = value; }
     }
 }
 

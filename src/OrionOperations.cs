@@ -187,7 +187,7 @@ namespace CalleRex
                 return false;
             }
 
-            return GetBatteryState().Enabled;
+            return GetBatteryState().BatteryOk;
         }
 
         /// <summary>
@@ -210,15 +210,15 @@ namespace CalleRex
 
                     GetAccuracyCC(out cc, out vc);
 
-                    info.Progress = cc;
-                    info.Speed = vc;
-                    info.Options = GetBatteryState();
-                    info.Data = (byte[])ReadVar(FIIMVars.hwModel);
-                    info.Path = (string)ReadVar(FIIMVars.instrSerialNo);
+                    info.HzAccuracy = cc;
+                    info.VAccuracy = vc;
+                    info.Battery = GetBatteryState();
+                    info.Model = (byte[])ReadVar(FIIMVars.hwModel);
+                    info.SerialNumber = (string)ReadVar(FIIMVars.instrSerialNo);
                     info.Session = activeInstrument;
-                    info.FinishedAt = ReadInstrumentWarrantyDate();
-                    info.StartedAt = ReadInstrumentServiceDate();
-                    info.Label = (string)ReadVar(FIIMVars.legacyConfig);
+                    info.WarrantyDate = ReadInstrumentWarrantyDate();
+                    info.NextServiceDate = ReadInstrumentServiceDate();
+                    info.LegacyConfig = (string)ReadVar(FIIMVars.legacyConfig);
 
                     IMConfiguredState configuredState;
 
@@ -1370,8 +1370,8 @@ namespace CalleRex
                     return;
                 }
 
-                batteryInfo.Count = power.BatteryLevel;
-                batteryInfo.Enabled = batteryInfo.Count >= 50;
+                batteryInfo.BatteryLevel = power.BatteryLevel;
+                batteryInfo.BatteryOk = batteryInfo.BatteryLevel >= 50;
 
                 OrionOperations.instance.GetActiveInstrumentComponent().DataEventRate = IMDataEventRate.IMDER_ONCE;
 

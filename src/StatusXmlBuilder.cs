@@ -20,8 +20,8 @@ internal static class StatusXmlBuilder
             {
                 device.Add(new XElement(StringLookup.GetString(33288), record.Session.NodeName));
                 device.Add(new XElement(StringLookup.GetString(33305), record.Session.NodeId));
-                device.Add(new XElement(StringLookup.GetString(33326), record.Path));
-                device.Add(new XElement(StringLookup.GetString(33336), record.Label));
+                device.Add(new XElement(StringLookup.GetString(33326), record.SerialNumber));
+                device.Add(new XElement(StringLookup.GetString(33336), record.LegacyConfig));
 
                 string strNodeId = record.Session.NodeId.ToString();
                 string strPrefix = strNodeId.Substring(0, 3);
@@ -29,23 +29,21 @@ internal static class StatusXmlBuilder
                 device.Add(new XElement(StringLookup.GetString(33332), strPrefix));
                 device.Add(new XElement(StringLookup.GetString(33472), strNodeId));
 
-                string strStarted = record.StartedAt.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.StartedAt) : "";
-                device.Add(new XElement(StringLookup.GetString(33516), strStarted));
-                string strFinished = record.FinishedAt.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.FinishedAt) : "";
-                device.Add(new XElement(StringLookup.GetString(33532), strFinished));
+                string strServiceDate = record.NextServiceDate.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.NextServiceDate) : "";
+                device.Add(new XElement(StringLookup.GetString(33516), strServiceDate));
+                string strWarrantyDate = record.WarrantyDate.Year > 1900 ? string.Format(StringLookup.GetString(33503), record.WarrantyDate) : "";
+                device.Add(new XElement(StringLookup.GetString(33532), strWarrantyDate));
 
-                device.Add(new XElement(StringLookup.GetString(33419), record.Options.Count));
-                device.Add(new XElement(StringLookup.GetString(33414), record.Options.Enabled));
+                device.Add(new XElement(StringLookup.GetString(33419), record.Battery.BatteryLevel));
+                device.Add(new XElement(StringLookup.GetString(33414), record.Battery.BatteryOk));
 
-                float fProgress = record.Progress;
-                float fSpeed = record.Speed;
-                device.Add(new XElement(StringLookup.GetString(33424), fProgress > 0f ? fProgress.ToString() : StringLookup.GetString(33440)));
-                device.Add(new XElement(StringLookup.GetString(33444), fSpeed > 0f ? fSpeed.ToString() : StringLookup.GetString(33440)));
+                device.Add(new XElement(StringLookup.GetString(33424), record.HzAccuracy > 0f ? record.HzAccuracy.ToString() : StringLookup.GetString(33440)));
+                device.Add(new XElement(StringLookup.GetString(33444), record.VAccuracy > 0f ? record.VAccuracy.ToString() : StringLookup.GetString(33440)));
                 device.Add(new XElement(StringLookup.GetString(33460), record.ConfigState));
 
-                string strData = string.Format(StringLookup.GetString(33092), (char)record.Data[0], record.Data[1], record.Data[2], record.Data[3]);
-                strData = strData.Replace(StringLookup.GetString(33109), string.Empty);
-                device.Add(new XElement(StringLookup.GetString(33111), strData));
+                string strModel = string.Format(StringLookup.GetString(33092), (char)record.Model[0], record.Model[1], record.Model[2], record.Model[3]);
+                strModel = strModel.Replace(StringLookup.GetString(33109), string.Empty);
+                device.Add(new XElement(StringLookup.GetString(33111), strModel));
 
                 response.Add(device);
             }
