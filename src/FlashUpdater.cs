@@ -20,22 +20,22 @@ internal enum UpdateState { Idle, Updating, Stopping }
 
 internal class NodeEntry
 {
-    private string m_file;
+    private string m_label;
     private bool m_isEnable;
     private bool m_isStarted;
-    private string m_description;
+    private string m_nodeId;
 
-    public NodeEntry(string device, string desc)
+    public NodeEntry(string nodeId, string label)
     {
-       m_description = device;
-       m_file = desc;
+       m_nodeId = nodeId;
+       m_label = label;
        m_isStarted = false;
        m_isEnable = false;
     }
 
     public string Label
     {
-        get { return m_file; }
+        get { return m_label; }
     }
 
     public bool IsEnabled
@@ -52,12 +52,12 @@ internal class NodeEntry
 
     public string NodeId
     {
-        get { return m_description; }
+        get { return m_nodeId; }
     }
 
     public override string ToString()
     {
-        return m_file;
+        return m_label;
     }
 }
 
@@ -69,7 +69,7 @@ internal class FlashUpdater : IFlashProgress
 
     public event FlashProgressHandler ProgressChanged;
 
-    int m_nFICOMid;
+    int m_nCallbackId;
 
     IFlashEngine m_oFE;
 
@@ -91,7 +91,7 @@ internal class FlashUpdater : IFlashProgress
     public FlashUpdater()
     {
         m_oFE = new FlashEngineClass();
-        m_nFICOMid = m_oFE.AddCallback(ref m_GuidID, this);
+        m_nCallbackId = m_oFE.AddCallback(ref m_GuidID, this);
     }
 
     internal UpdateTracker Tracker
@@ -107,8 +107,7 @@ internal class FlashUpdater : IFlashProgress
         }
         catch (Exception e)
         {
-            string exceptStr = e.ToString();
-            Console.WriteLine(exceptStr);
+            Console.WriteLine(e.ToString());
             Console.WriteLine(StringLookup.GetString(38372));
             return false;
         }
@@ -187,7 +186,7 @@ internal class FlashUpdater : IFlashProgress
     {
         if (this.m_oFE != null)
         {
-            this.m_oFE.RemoveCallback(this.m_nFICOMid);
+            this.m_oFE.RemoveCallback(this.m_nCallbackId);
 
             this.m_oFE.Close();
 
@@ -356,12 +355,12 @@ internal class FlashUpdater : IFlashProgress
 
     #endregion
 
-    private bool AddSatellite(string node, bool restart, string name)
+    private bool AddSatellite(string node, bool add, string name)
     {
         lock (this)
         {
             //Add or remove Satellite details
-            if (restart)
+            if (add)
             {
                 NodeEntry sat = FindNode(node);
                 if (sat == null)
@@ -385,7 +384,7 @@ internal class FlashUpdater : IFlashProgress
                 }
             }
         }
-        return restart;
+        return add;
     }
 
     private void StartNodes()
@@ -443,9 +442,7 @@ internal class FlashUpdater : IFlashProgress
     {
         try
         {
-            Trimble.FlashUtility.Interop.InstrumentVersion i = this.m_oFE.GetInstrumentFirmwareVersion(node);
-
-            return i.ToString();
+            return this.m_oFE.GetInstrumentFirmwareVersion(node).ToString();
         }
         catch (Exception)
         {
@@ -524,7 +521,7 @@ internal class UpdateTracker
         {
             if (TotalSteps > 0)
             {
-                double fraction = (double)(TotalSteps - m_nCompleted) / (double)TotalSteps;
+                double fraction = (double)(TotalSteps - m_nCompleted) / TotalSteps;
                 return string.Format(StringLookup.GetString(38967), (int)(fraction * 100d));
             }
             return StringLookup.GetString(38962);
