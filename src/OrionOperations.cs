@@ -47,7 +47,7 @@ namespace CalleRex
 
         #region Class Variables and Constants
 
-        private static System.Timers.Timer chLippa = null;
+        private static System.Timers.Timer discoveryTimer = null;
 
         private const int CONNECTION_TIMEOUT = 15000;       // within this time window the instrument should connect, otherwise timeout
         private const int COMMAND_TIMEOUT = 2000;           // time window to evaluate the response of a command sent to the instrument
@@ -65,7 +65,7 @@ namespace CalleRex
         private readonly bool forceFlash;
         private readonly bool FICOMInstalled;
 
-        private readonly string username = "";
+        private readonly string cabFile = "";
         private SnpNetworkWorker networkWorker;
         private InstrumentSession activeInstrument;
         private const int LOGIN_INTERVAL = 1200;
@@ -380,15 +380,15 @@ namespace CalleRex
                 // Wait till operational instrument is discovered or timed out
                 syncEvent.Reset();
 
-                if (chLippa == null)
+                if (discoveryTimer == null)
                 {
-                    chLippa = new System.Timers.Timer();
-                    chLippa.Interval = 5000;
-                    chLippa.AutoReset = false;
-                    chLippa.Elapsed += new System.Timers.ElapsedEventHandler(TimeOutWhole);
+                    discoveryTimer = new System.Timers.Timer();
+                    discoveryTimer.Interval = 5000;
+                    discoveryTimer.AutoReset = false;
+                    discoveryTimer.Elapsed += new System.Timers.ElapsedEventHandler(TimeOutWhole);
                 }
 
-                chLippa.Start();
+                discoveryTimer.Start();
 
                 StartLogin();
 
@@ -478,7 +478,7 @@ namespace CalleRex
                 {
                     if (demoMode)
                     {
-                        FlashCapitan();
+                        DemoFlash();
                     }
                     else
                     {
@@ -681,7 +681,7 @@ namespace CalleRex
 
         private void DiscoveredEventHandler(object sender, EventArgs e)
         {
-            chLippa.Stop();
+            discoveryTimer.Stop();
             RaiseStatus(Definitions.StatusCode.Discovered);
         }
 
@@ -703,8 +703,8 @@ namespace CalleRex
 
         private void TimeOutWhole(object sender, EventArgs e)
         {
-            chLippa = sender as System.Timers.Timer;
-            chLippa.Stop();
+            discoveryTimer = sender as System.Timers.Timer;
+            discoveryTimer.Stop();
 
             errorString = "TimeOut";
 
@@ -794,9 +794,9 @@ namespace CalleRex
         private void RealFlash(string filepath)
         {
             var flasher = new FlashUpdater();
-            flasher.ProgressChanged += new FlashProgressHandler(reporter);
+            flasher.ProgressChanged += new FlashProgressHandler(OnFlashProgress);
 
-            flasher.Initialize(filepath, username, forceFlash);
+            flasher.Initialize(filepath, cabFile, forceFlash);
 
             Console.WriteLine("non abbiamo finito");
 
@@ -842,9 +842,9 @@ namespace CalleRex
 
         private void SetInstrumentConfigurationInFlash(IMConfiguredState newConfig)
         {
-            bool foceTheFactStore = ((IFIIMCapabilities)GetActiveInstrumentComponent().GetCapabilities()).IsSupportingFlag4(TrblIMSupportFlag4.IMS2_STORE_CONFIGURED_STATE);
+            bool canStoreConfiguredState = ((IFIIMCapabilities)GetActiveInstrumentComponent().GetCapabilities()).IsSupportingFlag4(TrblIMSupportFlag4.IMS2_STORE_CONFIGURED_STATE);
 
-            if (!foceTheFactStore)
+            if (!canStoreConfiguredState)
             {
                 throw new NotSupportedException(StringLookup.GetString(40235));
             }
@@ -874,9 +874,9 @@ namespace CalleRex
             doc.LoadXml(CalleRex.Properties.Resources.DefaultText);
             XmlNodeList ConfigNodes = doc.GetElementsByTagName("InstrumentConfig");
 
-            bool suoerSupportsQueries = ((IFIIMCapabilities)GetActiveInstrumentComponent().GetCapabilities()).IsSupportingFlag4(TrblIMSupportFlag4.IMS2_QUERY_PART_NUM);
+            bool supportsPartNumberQueries = ((IFIIMCapabilities)GetActiveInstrumentComponent().GetCapabilities()).IsSupportingFlag4(TrblIMSupportFlag4.IMS2_QUERY_PART_NUM);
 
-            if (!suoerSupportsQueries)
+            if (!supportsPartNumberQueries)
             {
                 throw new Exception("FIIM_QUERY_PART_NUM not supported");
             }
@@ -984,7 +984,7 @@ namespace CalleRex
             }
         }
 
-        private void reporter(FlashAction action, FlashProgressItem statusUpdate)
+        private void OnFlashProgress(FlashAction action, FlashProgressItem statusUpdate)
         {
             bool shouldBeLogged = false;
 
@@ -1071,11 +1071,11 @@ namespace CalleRex
         /// Tries to connect if not already connected.
         /// </summary>
         /// <param name="methodCaller">The method caller's name (optional).</param>
-        /// <param name="withGNSS">if set to <c>true</c> then connect to the instrument if not connected yet.</param>
+        /// <param name="connectIfNeeded">if set to <c>true</c> then connect to the instrument if not connected yet.</param>
         /// <returns>
         /// Success if connection is wanted and the instrument is connected (already connected or connecting now).
         /// </returns>
-        private bool TryConnect(string methodCaller, bool withGNSS = true)
+        private bool TryConnect(string methodCaller, bool connectIfNeeded = true)
         {
             if (!FICOMInstalled)
             {
@@ -1089,7 +1089,7 @@ namespace CalleRex
                 return false;
             }
 
-            if (withGNSS && !InstrumentConnected)
+            if (connectIfNeeded && !InstrumentConnected)
             {
                 return Connect();
             }
@@ -1193,16 +1193,16 @@ namespace CalleRex
             // start the connection process
             networkWorker = new SnpNetworkWorker();
             networkWorker.TrackFIPair(FINames.FIN_INSTRUMENT, FINames.FIN_CONTROLLER);
-            networkWorker.NetworkEvent += new SnpNetworkWorker.NetworkEventHandler(GetActiveInstrument);
+            networkWorker.NetworkEvent += new SnpNetworkWorker.NetworkEventHandler(OnNetworkEvent);
             networkWorker.DriverEvent += new SnpNetworkWorker.DriverEventHandler(OnDriverEvent);
         }
 
-        private void GetActiveInstrument(object sender, SnpNetworkWorker.NetworkEventArgs e)
+        private void OnNetworkEvent(object sender, SnpNetworkWorker.NetworkEventArgs e)
         {
-            SnpNetworkWorker.NetworkEventHandler delegato = new SnpNetworkWorker.NetworkEventHandler(OnActiveIMEventHandler);
+            SnpNetworkWorker.NetworkEventHandler handler = new SnpNetworkWorker.NetworkEventHandler(OnActiveIMEventHandler);
 
             Console.WriteLine("In Active IM goBack..");
-            delegato.BeginInvoke(sender, e, null, null);
+            handler.BeginInvoke(sender, e, null, null);
         }
 
         private void OnActiveIMEventHandler(object sender, SnpNetworkWorker.NetworkEventArgs e)
@@ -1265,7 +1265,7 @@ namespace CalleRex
             instrumentReadyFlag = false;
         }
 
-        private void FlashCapitan()
+        private void DemoFlash()
         {
             for (int progress = 0; progress <= 100; progress += 10)
             {
@@ -1325,7 +1325,7 @@ namespace CalleRex
             discoveredEvent -= DiscoveredEventHandler;
             instrumentReadyEvent -= InstrumentReadyEventHandler;
             contactLostEvent -= ContactLostEventHandler;
-            networkWorker.NetworkEvent -= new SnpNetworkWorker.NetworkEventHandler(GetActiveInstrument);
+            networkWorker.NetworkEvent -= new SnpNetworkWorker.NetworkEventHandler(OnNetworkEvent);
 
             networkWorker.RunLoop();
             networkWorker.RequestStop();
