@@ -342,8 +342,8 @@ namespace CalleRex
 
                 if (status == FIStatus.FIS_OK)
                 {
-                    hzAccuracy = hzRaw == 2 ? 0.5f : (float)hzRaw / 3f;
-                    vAccuracy = vRaw == 2 ? 0.5f : (float)vRaw / 3f;
+                    hzAccuracy = hzRaw == 2 ? 0.5f : hzRaw / 3f;
+                    vAccuracy = vRaw == 2 ? 0.5f : vRaw / 3f;
                 }
             }
             catch (Exception ex)
@@ -687,9 +687,7 @@ namespace CalleRex
 
         private void InstrumentReadyEventHandler(object sender, EventArgs e)
         {
-            int statusCode = (int)Definitions.StatusCode.InstrumentReady;
-            string errorString = "";
-            RaiseStatus((Definitions.StatusCode)statusCode, errorString);
+            RaiseStatus(Definitions.StatusCode.InstrumentReady);
             InstrumentConnected = true;
 
             syncEvent.Set();
@@ -1038,7 +1036,7 @@ namespace CalleRex
 
             if (statusUpdate.nFilePosition != 0 && statusUpdate.nFileSize != 0)
             {
-                int totalProgress = (int)((float)statusUpdate.nTaskIndex / (float)statusUpdate.nTaskCount * 100);
+                int totalProgress = (int)((float)statusUpdate.nTaskIndex / statusUpdate.nTaskCount * 100);
                 RaiseSendProgress(totalProgress);
             }
         }
@@ -1139,8 +1137,7 @@ namespace CalleRex
                 }
                 catch (Exception ex)
                 {
-                    String errorText = ex.ToString();
-                    Console.WriteLine(errorText);
+                    Console.WriteLine(ex.ToString());
 
                     if (a++ >= Attempts)
                     {
@@ -1281,7 +1278,6 @@ namespace CalleRex
 
         private bool WriteRemoteOptionKeys(string keys)
         {
-            bool result = false;
             bool ready = true;
 
             string[] theKeys = keys.Split('-');
@@ -1312,11 +1308,9 @@ namespace CalleRex
                 SetInstrumentConfigurationInFlash(IMConfiguredState.IMCS_CONFIGURED);
             }
 
-            result = ready;
-
             syncEvent.Set();
 
-            return result;
+            return ready;
         }
 
         private void EndLogin()
