@@ -81,7 +81,7 @@ internal static class StatusXmlBuilder
         return statusResp;
     }
 
-    internal static XElement BuildErrorFlagXml(Definitions.ErrorCode err, string strMsg, bool IsTures)
+    internal static XElement BuildErrorFlagXml(Definitions.ErrorCode err, string strMsg, bool isSuccess)
     {
         XElement response = new XElement("response");
         response.Add(new XElement("command_id", strMsg));
@@ -93,7 +93,7 @@ internal static class StatusXmlBuilder
 
             if (err == Definitions.ErrorCode.Success)
             {
-                response.Add(new XElement("device_status", string.Format("{0:X}", IsTures ? "success":"fail")));
+                response.Add(new XElement("device_status", isSuccess ? "success" : "fail"));
             }
         }
         catch (Exception e)
@@ -155,10 +155,10 @@ internal static class StatusXmlBuilder
         return response;
     }
 
-    internal static XElement BuildErrorStateXml(Definitions.ErrorCode err, string strMessage_err, bool IsTures)
+    internal static XElement BuildErrorStateXml(Definitions.ErrorCode err, string strMsg, bool isSuccess)
     {
         XElement response = new XElement("response");
-        response.Add(new XElement("command_id", (strMessage_err)));
+        response.Add(new XElement("command_id", strMsg));
 
         try
         {
@@ -167,7 +167,7 @@ internal static class StatusXmlBuilder
 
             if (err == Definitions.ErrorCode.Success)
             {
-                response.Add(new XElement("operation", string.Format("{0:X}", IsTures ? "Success" : "Fail")));
+                response.Add(new XElement("operation", isSuccess ? "Success" : "Fail"));
             }
         }
         catch (Exception e)
