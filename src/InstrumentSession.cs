@@ -11,8 +11,8 @@ internal class InstrumentSession
         m_nNetworkCode = networkCode;
         m_sNetwork = network;
 
-        ThreadInstrumentOperations = new Dictionary<FINames, FIDriverEntry>();
-        ThreadNames = new Dictionary<FINames, FINames>();
+        m_handlers = new Dictionary<FINames, FIDriverEntry>();
+        m_aliases = new Dictionary<FINames, FINames>();
 
         var state = System.Threading.Thread.CurrentThread.GetApartmentState();
         var threadid = System.Threading.Thread.CurrentThread.ManagedThreadId;     
@@ -40,32 +40,32 @@ internal class InstrumentSession
 
     public bool AddHandler(FINames fi, int serial)
     {
-        if (ThreadInstrumentOperations.ContainsKey(fi) == true) { return true; }
-        if (ThreadNames.ContainsKey(fi) == true) { return true; }
+        if (m_handlers.ContainsKey(fi) == true) { return true; }
+        if (m_aliases.ContainsKey(fi) == true) { return true; }
 
         //Instantiate the driver entry if it doesn't exist yet
-        FIDriverEntry fiAddOperation = null;
+        FIDriverEntry entry = null;
         switch (fi)
         {
-        case FINames.FI_LEICA_GSI: fiAddOperation = new IMDriver(this, m_nNetworkCode, m_sNetwork, serial); break;
-        case FINames.FI_SNIP: fiAddOperation = new SlotFIDriver(this, m_nNetworkCode, m_sNetwork, serial); break;
+        case FINames.FI_LEICA_GSI: entry = new IMDriver(this, m_nNetworkCode, m_sNetwork, serial); break;
+        case FINames.FI_SNIP: entry = new SlotFIDriver(this, m_nNetworkCode, m_sNetwork, serial); break;
         }
-        if (fiAddOperation == null) { return false; }
+        if (entry == null) { return false; }
             
-        ThreadInstrumentOperations.Add((FINames)fiAddOperation.FiAltCode, fiAddOperation);
-        ThreadNames.Add((FINames)fiAddOperation.FiCode, (FINames)fiAddOperation.FiAltCode);
+        m_handlers.Add((FINames)entry.FiAltCode, entry);
+        m_aliases.Add((FINames)entry.FiCode, (FINames)entry.FiAltCode);
         return true;
     }
 
     public void RemoveHandler(FINames fi)
     {
-        if ( ThreadInstrumentOperations.ContainsKey(fi) == true )
+        if ( m_handlers.ContainsKey(fi) == true )
         {
-            ThreadInstrumentOperations.Remove(fi);
+            m_handlers.Remove(fi);
         }
-        if (ThreadNames.ContainsKey(fi) == true)
+        if (m_aliases.ContainsKey(fi) == true)
         {
-            ThreadNames.Remove(fi);
+            m_aliases.Remove(fi);
         }
     }
 
@@ -73,25 +73,25 @@ internal class InstrumentSession
     {
         FINames aliasFiFinal = FINames.FI_INVALID;
 
-        if (ThreadNames.ContainsKey(fi) == true)
+        if (m_aliases.ContainsKey(fi) == true)
         {
-            aliasFiFinal = ThreadNames[fi];
+            aliasFiFinal = m_aliases[fi];
         }
         else
         {
             aliasFiFinal = fi;
         }
 
-        if ( ThreadInstrumentOperations.ContainsKey( aliasFiFinal ) == true)
+        if ( m_handlers.ContainsKey( aliasFiFinal ) == true)
         {
-            return ThreadInstrumentOperations[aliasFiFinal].Callback((int)fi, serial, SNPNetworkEvent);
+            return m_handlers[aliasFiFinal].Callback((int)fi, serial, SNPNetworkEvent);
         }
         return false; 
     }
 
     public bool TryStart()
     {
-        if (ThreadInstrumentOperations.ContainsKey(FINames.FI_LEICA_GSI) == false)
+        if (m_handlers.ContainsKey(FINames.FI_LEICA_GSI) == false)
         {
             return false;
         }
@@ -119,7 +119,7 @@ internal class InstrumentSession
 
     public void StopAll()
     {
-        foreach (FIDriverEntry entry in ThreadInstrumentOperations.Values)
+        foreach (FIDriverEntry entry in m_handlers.Values)
         {
             entry.RequestStop();
         }
@@ -127,12 +127,12 @@ internal class InstrumentSession
 
     public FIDriverEntry GetHandler(FINames FI, int sn)
     {
-        if (ThreadInstrumentOperations.ContainsKey(FI) == false)
+        if (m_handlers.ContainsKey(FI) == false)
         {
             return null;
         }
 
-        return ThreadInstrumentOperations[FI];
+        return m_handlers[FI];
     }
 
     public IMDriver GetPrimaryHandler()
@@ -141,8 +141,8 @@ internal class InstrumentSession
     }
 
     private bool m_bActive;
-    private Dictionary<FINames, FIDriverEntry> ThreadInstrumentOperations;
-    private Dictionary<FINames, FINames> ThreadNames; // < initial FI, final FI >
+    private Dictionary<FINames, FIDriverEntry> m_handlers;
+    private Dictionary<FINames, FINames> m_aliases; // < initial FI, final FI >
     private int m_nNetworkCode = -1;
     private string m_sNetwork = string.Empty;
 
