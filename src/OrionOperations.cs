@@ -796,8 +796,6 @@ namespace CalleRex
 
             flasher.Initialize(filepath, cabFile, forceFlash);
 
-            Console.WriteLine("non abbiamo finito");
-
             flasher.BeginUpdate();
 
             if (!flasher.WaitForCompletion(FIRMWARE_UPDATE_TIMEOUT))
@@ -1257,7 +1255,7 @@ namespace CalleRex
 
         private void OnContactRefused(FIStatus status, object iminfo)
         {
-            Console.WriteLine("Contact refused: " + status.ToString() + " sono ancora a pagina 694");
+            Console.WriteLine("Contact refused: " + status.ToString());
 
             instrumentReadyFlag = false;
         }
