@@ -461,6 +461,7 @@ namespace CalleRex
             if (!File.Exists(filename))
             {
                 SetErrorAndWarning(Definitions.ErrorCode.FileNotFound, GetMethodName());
+                return;
             }
 
             if (InstrumentConnected)

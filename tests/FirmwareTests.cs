@@ -34,8 +34,9 @@ namespace CalleRex.Tests
 
             Clear();
             orion.InstallFirmware("/nonexistent/firmware.hex");
-            Assert.StartsWith("FileNotFound", ResultCodes());
-            Assert.EndsWith("UpdateFirmware", ResultCodes());
+            Assert.Equal("FileNotFound", ResultCodes());
+            Assert.Equal("", StatusCodes());
+            Assert.True(orion.InstrumentConnected);
             Assert.Equal("1.20.3", new FlashEngineClass().GetInstrumentFirmwareVersion("4210057").ToString());
         }
 
