@@ -176,9 +176,11 @@ internal class FlashUpdater : IFlashProgress
         catch (System.Runtime.InteropServices.COMException ex)
         {
             Console.WriteLine(ex.ToString());
+            throw;
         }
         catch (Exception)
         {
+            throw;
         }
     }
 

@@ -795,20 +795,25 @@ namespace CalleRex
             var flasher = new FlashUpdater();
             flasher.ProgressChanged += new FlashProgressHandler(OnFlashProgress);
 
-            flasher.Initialize(filepath, cabFile, forceFlash);
-
-            flasher.BeginUpdate();
-
-            if (!flasher.WaitForCompletion(FIRMWARE_UPDATE_TIMEOUT))
+            try
             {
-                Console.WriteLine(StringLookup.GetString(40454), FIRMWARE_UPDATE_TIMEOUT / 1000);
-                SetErrorAndWarning(Definitions.ErrorCode.UpdateFirmwareTimeout, StringLookup.GetString(40503));
-                return;
+                flasher.Initialize(filepath, cabFile, forceFlash);
+
+                flasher.BeginUpdate();
+
+                if (!flasher.WaitForCompletion(FIRMWARE_UPDATE_TIMEOUT))
+                {
+                    Console.WriteLine(StringLookup.GetString(40454), FIRMWARE_UPDATE_TIMEOUT / 1000);
+                    SetErrorAndWarning(Definitions.ErrorCode.UpdateFirmwareTimeout, StringLookup.GetString(40503));
+                    return;
+                }
             }
+            finally
+            {
+                flasher.StopNodes(true);
 
-            flasher.StopNodes(true);
-
-            flasher.Close();
+                flasher.Close();
+            }
 
             RestartInstrument();
 
