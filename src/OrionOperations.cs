@@ -1173,6 +1173,7 @@ namespace CalleRex
             activeInstrument.GetPrimaryHandler().SetVariable(var, data);
 
             waiter.resultSignal.WaitOne(1000);
+            activeInstrument.GetPrimaryHandler().StatusChanged -= new IMDriver.StatusHandler(waiter.OnResultReceived);
 
             Console.WriteLine(StringLookup.GetString(40092), var, data);
 
