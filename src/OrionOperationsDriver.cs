@@ -40,19 +40,26 @@ namespace CalleRex
             reader.batteryInfo = new NodeSettings();
             reader.dataReady = new AutoResetEvent(false);
 
+            FIIMDrv driver = null;
+
             try
             {
-                FIIMDrv driver = GetActiveInstrumentComponent();
+                driver = GetActiveInstrumentComponent();
                 driver.OnData += new DataEventHandler(reader.OnDataReceived);
                 driver.DataEventRate = IMDataEventRate.IMDER_1HZ;
 
                 reader.dataReady.WaitOne(COMMAND_TIMEOUT);
-
-                driver.OnData -= new DataEventHandler(reader.OnDataReceived);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+            }
+            finally
+            {
+                if (driver != null)
+                {
+                    driver.OnData -= new DataEventHandler(reader.OnDataReceived);
+                }
             }
 
             return reader.batteryInfo;
