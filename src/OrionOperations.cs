@@ -1169,11 +1169,12 @@ namespace CalleRex
 
             waiter.resultSignal = new AutoResetEvent(false);
             waiter.resultState = new IMDriver.StatusEventArgs(FIStatus.FIS_REFUSE, default(FIIMVars));     // assume refuse write
-            activeInstrument.GetPrimaryHandler().StatusChanged += new IMDriver.StatusHandler(waiter.OnResultReceived);
-            activeInstrument.GetPrimaryHandler().SetVariable(var, data);
+            IMDriver primaryHandler = activeInstrument.GetPrimaryHandler();
+            primaryHandler.StatusChanged += new IMDriver.StatusHandler(waiter.OnResultReceived);
+            primaryHandler.SetVariable(var, data);
 
             waiter.resultSignal.WaitOne(1000);
-            activeInstrument.GetPrimaryHandler().StatusChanged -= new IMDriver.StatusHandler(waiter.OnResultReceived);
+            primaryHandler.StatusChanged -= new IMDriver.StatusHandler(waiter.OnResultReceived);
 
             Console.WriteLine(StringLookup.GetString(40092), var, data);
 
